@@ -7,6 +7,9 @@ source scripts/entorno.sh
 
 instalar_dependencias
 iniciar_xvfb
+preparar_odbc
+# El stand-in queda corriendo para los siguientes arranques; su base es stubs/SqlServer/mapaslotes.db.
+iniciar_sqlserver stubs/SqlServer/mapaslotes.db
 
 dotnet build -nologo -v q src/MapasLotes.csproj >&2
 exec mono src/bin/Debug/net48/MapasLotes.exe "$@"

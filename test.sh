@@ -7,6 +7,10 @@ source scripts/entorno.sh
 
 instalar_dependencias
 iniciar_xvfb
+preparar_odbc
+base_pruebas="/tmp/mapaslotes-pruebas-$$.db"
+iniciar_sqlserver "$base_pruebas"
+trap '[ -n "$SQLSERVER_PID" ] && kill "$SQLSERVER_PID"; rm -f "$base_pruebas"' EXIT
 
 dotnet build -nologo -v q src/MapasLotes.csproj
 set +e
