@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Globalization;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
@@ -64,6 +65,8 @@ namespace MapasLotes
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
+                // La clave real de Google Maps se configura en App.config (appSettings).
+                AppConfig.GoogleMapsApiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"] ?? AppConfig.GoogleMapsApiKey;
                 // El modo se pasa normalizado en mayúsculas ("ins" llega como "INS") y el tipo
                 // como entero.
                 Application.Run(new Form1(empId, modo.ToString().ToUpperInvariant(), (int)tipo, fracId, manzId, loteId));
