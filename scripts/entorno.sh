@@ -44,12 +44,13 @@ iniciar_sqlserver()
     return 1
 }
 
-# WinForms bajo Mono necesita una pantalla; sin DISPLAY se usa un Xvfb propio en :99.
+# WinForms bajo Mono necesita una pantalla; sin DISPLAY se usa un Xvfb propio en :99 (se arranca
+# salvo que ya corra, según su archivo de bloqueo).
 iniciar_xvfb()
 {
     if [ -z "${DISPLAY:-}" ]; then
         export DISPLAY=:99
-        if [ ! -e /tmp/.X11-unix/X99 ]; then
+        if ! kill -0 $(cat /tmp/.X99-lock 2> /dev/null) 2> /dev/null; then
             Xvfb :99 -screen 0 1280x800x24 > /dev/null 2>&1 &
             sleep 1
         fi
