@@ -5,9 +5,7 @@ set -eo pipefail
 cd "$(dirname "$0")"
 source scripts/entorno.sh
 
-instalar_dependencias
-iniciar_xvfb
-preparar_odbc
+preparar_entorno
 # El stand-in queda corriendo para los siguientes arranques; su base es stubs/SqlServer/mapaslotes.db.
 iniciar_sqlserver stubs/SqlServer/mapaslotes.db
 

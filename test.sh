@@ -5,9 +5,7 @@ set -eo pipefail
 cd "$(dirname "$0")"
 source scripts/entorno.sh
 
-instalar_dependencias
-iniciar_xvfb
-preparar_odbc
+preparar_entorno
 base_pruebas="/tmp/mapaslotes-pruebas-$$.db"
 iniciar_sqlserver "$base_pruebas"
 trap '[ -n "$SQLSERVER_PID" ] && kill "$SQLSERVER_PID"; rm -f "$base_pruebas"' EXIT

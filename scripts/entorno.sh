@@ -56,3 +56,11 @@ iniciar_xvfb()
         fi
     fi
 }
+
+# Lo que necesitan tanto las pruebas como el programa: paquetes, pantalla y ODBC.
+preparar_entorno()
+{
+    instalar_dependencias
+    iniciar_xvfb
+    preparar_odbc
+}
