@@ -96,8 +96,9 @@ namespace MapasLotes
         public Form1() : this("", "DEL", 0, "", "", "") { }
 
         /// <summary>
-        /// The constructor starts this without awaiting it. Missing network or a missing assets
-        /// folder shows a message and leaves the map unloaded.
+        /// The constructor starts this without awaiting it. Missing network, a missing assets
+        /// folder or a failed read of the neighbouring shapes shows a message and leaves the map
+        /// unloaded.
         /// </summary>
         private async void InitializeMapAsync()
         {
@@ -128,7 +129,16 @@ namespace MapasLotes
             webViewMap.CoreWebView2.SetVirtualHostNameToFolderMapping(AssetsHost, webAssetsPath, CoreWebView2HostResourceAccessKind.Allow);
 
             // La entidad arma su JSON
-            IMapBuilder mapBuilder = entidad.CrearMapBuilder().ConModo(Modo);
+            IMapBuilder mapBuilder;
+            try
+            {
+                mapBuilder = entidad.CrearMapBuilder().ConModo(Modo);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error de base de datos", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
 
             string configScript =
                    "window.APP_CONFIG={googleMapsKey:'" + AppConfig.GoogleMapsApiKey + "'};";

@@ -55,8 +55,8 @@ namespace MapasLotes
 
             var fraccion = ObtenerFraccion();
             var manzana = ObtenerManzana();
-            // Sibling lots and other blocks each open their own connection; a failure in one
-            // yields an empty list without stopping the others.
+            // Sibling lots and other blocks each open their own connection. A failure reading the
+            // sibling lots yields an empty list; one reading the other blocks throws.
             var otrosLotes = new ObtenerOtrosLotes(_dsnPath, _empId, _fracId, _manzId, _loteId).Ejecutar();
             var otrasManzanas = new ObtenerOtrasManzanas(_dsnPath, _empId, _fracId, _manzId).Ejecutar();
 

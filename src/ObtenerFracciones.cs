@@ -61,7 +61,11 @@ namespace MapasLotes
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // The caller must tell a failed read apart from a company with no data.
+                throw new InvalidOperationException("No se pudieron leer las fracciones: " + ex.Message, ex);
+            }
             return resultado;
         }
 

@@ -78,8 +78,10 @@ namespace MapasLotes
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                // The caller must tell a failed read apart from a subdivision with no other blocks.
+                throw new InvalidOperationException("No se pudieron leer las otras manzanas: " + ex.Message, ex);
             }
 
             return resultado;

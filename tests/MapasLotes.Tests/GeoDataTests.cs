@@ -161,6 +161,24 @@ namespace MapasLotes.Tests
         }
 
         [Fact]
+        public void ServidorCaido_LosListadosYElMapaDeCadaTipoLoInforman()
+        {
+            // El mismo DSN, con un puerto donde no escucha nadie.
+            string dsnCaido = Path.Combine(Path.GetTempPath(), _emp + ".dsn");
+            File.WriteAllText(dsnCaido, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Dsn), @"PORT=\d+", "PORT=1"));
+
+            var error = Assert.Throws<InvalidOperationException>(() => new ObtenerFracciones(dsnCaido, _emp).Ejecutar());
+            Assert.StartsWith("No se pudieron leer las fracciones: ", error.Message);
+            Assert.Throws<InvalidOperationException>(() => new ObtenerManzanas(dsnCaido, _emp).Ejecutar());
+            Assert.Throws<InvalidOperationException>(() => new ObtenerOtrasFracciones(dsnCaido, _emp, "F1").Ejecutar());
+            Assert.Throws<InvalidOperationException>(() => new ObtenerOtrasManzanas(dsnCaido, _emp, "F1", "M1").Ejecutar());
+            for (int tipo = 1; tipo <= 3; tipo++)
+            {
+                Assert.Throws<InvalidOperationException>(() => GeoEntityFactory.Crear(tipo, dsnCaido, _emp, "F1", "M1", "L1").CrearMapBuilder());
+            }
+        }
+
+        [Fact]
         public void ContornoConParesInvalidos_SeLeeSinEllos()
         {
             CargarDatos();
