@@ -54,12 +54,11 @@ namespace MapasLotes
             if (!int.TryParse(tipoStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out int tipoInt) ||
                 !Enum.IsDefined(typeof(TipoDestino), tipoInt))
             {
-                // IsDefined rechaza enteros fuera de 1..3 que el cast a TipoDestino aceptaría sin
+                // IsDefined rechaza enteros fuera de 1..3 que un cast a TipoDestino aceptaría sin
                 // error.
                 ShowUsage("Tipo inválido. Use 1 (Fracción), 2 (Manzana en LOTE) o 3 (Lote en LOTE).");
                 return;
             }
-            var tipo = (TipoDestino)tipoInt;
 
             try
             {
@@ -69,7 +68,7 @@ namespace MapasLotes
                 AppConfig.GoogleMapsApiKey = ConfigurationManager.AppSettings["GoogleMapsApiKey"] ?? AppConfig.GoogleMapsApiKey;
                 // El modo se pasa normalizado en mayúsculas ("ins" llega como "INS") y el tipo
                 // como entero.
-                Application.Run(new Form1(empId, modo.ToString().ToUpperInvariant(), (int)tipo, fracId, manzId, loteId));
+                Application.Run(new Form1(empId, modo.ToString().ToUpperInvariant(), tipoInt, fracId, manzId, loteId));
             }
             catch (Exception ex)
             {
