@@ -21,8 +21,8 @@ private static System.Text.Json.JsonElement ParseOrEmpty(string s)
 {
     // Invalid or blank JSON falls back to an empty array. Clone is needed so the element stays
     // usable after the document is released.
-    try { var el = System.Text.Json.JsonDocument.Parse(string.IsNullOrWhiteSpace(s) ? "[]" : s).RootElement; return el.Clone(); }
-    catch { var el2 = System.Text.Json.JsonDocument.Parse("[]").RootElement; return el2.Clone(); }
+    try { return System.Text.Json.JsonDocument.Parse(string.IsNullOrWhiteSpace(s) ? "[]" : s).RootElement.Clone(); }
+    catch { return System.Text.Json.JsonDocument.Parse("[]").RootElement.Clone(); }
 }
 
         // Modo de edición: "UPD" (guardar) | "DEL" (solo lectura)

@@ -19,8 +19,8 @@ namespace MapasLotes
 
 private static System.Text.Json.JsonElement ParseOrEmpty(string s)
 {
-    try { var el = System.Text.Json.JsonDocument.Parse(string.IsNullOrWhiteSpace(s) ? "[]" : s).RootElement; return el.Clone(); }
-    catch { var el2 = System.Text.Json.JsonDocument.Parse("[]").RootElement; return el2.Clone(); }
+    try { return System.Text.Json.JsonDocument.Parse(string.IsNullOrWhiteSpace(s) ? "[]" : s).RootElement.Clone(); }
+    catch { return System.Text.Json.JsonDocument.Parse("[]").RootElement.Clone(); }
 }
 
         // Modo de edición: "UPD" (guardar) | "DEL" (solo lectura)
