@@ -18,16 +18,16 @@ namespace MapasLotes
         /// </summary>
         private readonly string _dsnPath;
         private readonly string _empId;
-        private readonly string _FracId;
-        private readonly string _ManzId;
+        private readonly string _fracId;
+        private readonly string _manzId;
         private readonly string _excludeLoteId;
 
-        public ObtenerOtrosLotes(string dsnPath, string empId, string FracId, string manzId, string excludeLoteId)
+        public ObtenerOtrosLotes(string dsnPath, string empId, string fracId, string manzId, string excludeLoteId)
         {
             _dsnPath = dsnPath;
             _empId = empId;
-            _FracId = FracId;
-            _ManzId = manzId;
+            _fracId = fracId;
+            _manzId = manzId;
             _excludeLoteId = excludeLoteId;
         }
 
@@ -62,8 +62,8 @@ namespace MapasLotes
                     // ODBC enlaza los "?" por posición y no por nombre; si se reordena el WHERE
                     // hay que reordenar estas líneas.
                     cmd.Parameters.AddWithValue("LoteId", _excludeLoteId);
-                    cmd.Parameters.AddWithValue("LoteFrac", _FracId.Trim());
-                    cmd.Parameters.AddWithValue("LoteManzana", _ManzId.Trim());
+                    cmd.Parameters.AddWithValue("LoteFrac", _fracId.Trim());
+                    cmd.Parameters.AddWithValue("LoteManzana", _manzId.Trim());
 
                     conn.Open();
 
